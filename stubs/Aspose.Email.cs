@@ -433,6 +433,7 @@ namespace Aspose.Email.Storage.Mbox
 		private readonly Stream stream;
 		private byte[] pending;
 		private bool afterEmpty = true;
+		private int lastLength;
 
 		public MboxrdStorageReader(Stream stream, bool leaveOpen)
 		{
@@ -464,13 +465,12 @@ namespace Aspose.Email.Storage.Mbox
 				pending = null;
 				int quotes = MboxStorageWriter.FromQuotes(line, 0, line.Length);
 				bool separator = afterEmpty && quotes == 0;
-				afterEmpty = line.Length == 1 || (line.Length == 2 && line[0] == '\r');
 				if (separator && raw != null)
 				{
 					pending = line;
-					afterEmpty = true;
 					break;
 				}
+				afterEmpty = line.Length == 1 || (line.Length == 2 && line[0] == '\r');
 				if (separator)
 				{
 					raw = new MemoryStream();
@@ -479,10 +479,13 @@ namespace Aspose.Email.Storage.Mbox
 				{
 					int skip = quotes > 0 ? 1 : 0;
 					raw.Write(line, skip, line.Length - skip);
+					lastLength = line.Length;
 				}
 			}
 			if (raw != null)
 			{
+				//the empty line before the next "From " line parts the messages
+				raw.SetLength(afterEmpty ? raw.Length - lastLength : raw.Length);
 				raw.Position = 0;
 			}
 			return raw;
