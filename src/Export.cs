@@ -509,7 +509,7 @@ namespace IxnoVel
 						fs.Write(fileheaderbuf, 0, 8);
 
 						string filestrPath = nameOnly;
-						short CharLength = (short)filestrPath.Length;
+						short CharLength = (short)Encoding.UTF8.GetByteCount(filestrPath);
 
 						byte low = (byte)(CharLength);
 						fs.WriteByte(low);
@@ -621,7 +621,7 @@ namespace IxnoVel
 						fs.Write(fileheaderbuf, 0, 8);
 
 						string filestrPath = nameOnly;
-						short CharLength = (short)filestrPath.Length;
+						short CharLength = (short)Encoding.UTF8.GetByteCount(filestrPath);
 
 
 						byte low = (byte)(CharLength);

@@ -28,7 +28,9 @@ namespace IxnoVel.Tests
 		[Fact]
 		public void Olm_FillsTheTemplateForEachMessage_AndPacksAZipWithRightCrcs()
 		{
-			string output = Export("OLM");
+			string other = Support.Mbox(Path.Combine(dir, "Entwürfe.mbox"), Support.Message(4));
+			string output = Path.Combine(dir, "olm");
+			Assert.Equal(0, Support.Run("OLM", mbox, other, "--to", output).code);
 
 			string olm = Directory.GetFiles(output, "*.olm").Single();
 			Support.Tool("unzip", "-tq", olm);
@@ -46,6 +48,7 @@ namespace IxnoVel.Tests
 				Assert.NotNull(zip.GetEntry(messages + "com.microsoft.__Attachments/report.pdf"));
 				string third = new StreamReader(zip.GetEntry(messages + "message_2.xml").Open()).ReadToEnd();
 				Assert.Contains("<OPFMessageGetHasHTML xml:space=\"preserve\">1</OPFMessageGetHasHTML>", third);
+				Assert.NotNull(zip.GetEntry("Local/com.microsoft.__Messages/Entwürfe/message_0.xml"));
 			}
 		}
 
