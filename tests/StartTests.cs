@@ -21,7 +21,7 @@ namespace IxnoVel.Tests
 			string dir = Support.Folder();
 			Support.Mbox(Path.Combine(dir, "Mail", "Work", "Inbox.mbox"), Support.Message(1, cc: true), Support.Message(2, attach: true));
 			Support.Mbox(Path.Combine(dir, "Mail", "Big.mbox"), Support.Messages(30));
-			Support.Mbox(Path.Combine(dir, "Mail", "Empty.mbox"));
+			Support.Mbox(Path.Combine(dir, "Mail", "Zero.mbox"));
 
 			var (code, output) = Support.Run("EML", Path.Combine(dir, "Mail"), "--to", Path.Combine(dir, "out"), "--naming", "9");
 
