@@ -6,7 +6,7 @@ namespace IxnoVel
 	//Conversion and error logs, kept in the temp folder's IxnoVel folder
 	public static class Log
 	{
-		public static readonly string folder = Path.Combine(Path.GetTempPath(), "IxnoVel");
+		public static readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "IxnoVel")).FullName;
 		private static readonly object gate = new object();
 
 		public static void WriteLog(string text)
@@ -24,7 +24,6 @@ namespace IxnoVel
 		{
 			lock (gate)
 			{
-				Directory.CreateDirectory(folder);
 				File.AppendAllText(Path.Combine(folder, name), DateTime.Now.ToString("s") + " " + text + Environment.NewLine);
 			}
 		}

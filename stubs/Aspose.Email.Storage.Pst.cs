@@ -62,21 +62,23 @@ namespace Aspose.Email.Storage.Pst
 
 		public FolderInfo AddSubFolder(string name)
 		{
+			string sub = entry + name + "/";
 			using (ZipArchive zip = ZipFile.Open(store, ZipArchiveMode.Update))
 			{
-				if (zip.GetEntry(entry + name + "/") == null)
+				if (zip.GetEntry(sub) == null)
 				{
-					zip.CreateEntry(entry + name + "/");
+					zip.CreateEntry(sub);
 				}
 			}
-			return new FolderInfo(store, entry + name + "/");
+			return new FolderInfo(store, sub);
 		}
 
 		public FolderInfo GetSubFolder(string name)
 		{
+			string sub = entry + name + "/";
 			using (ZipArchive zip = ZipFile.OpenRead(store))
 			{
-				return zip.GetEntry(entry + name + "/") == null ? null : new FolderInfo(store, entry + name + "/");
+				return zip.GetEntry(sub) == null ? null : new FolderInfo(store, sub);
 			}
 		}
 

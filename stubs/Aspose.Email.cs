@@ -364,7 +364,7 @@ namespace Aspose.Email.Mapi
 
 		public static MapiMessage FromMailMessage(MailMessage message, MapiConversionOptions options)
 		{
-			return new MapiMessage(message.mime);
+			return FromMailMessage(message);
 		}
 
 		public string Subject
@@ -434,6 +434,7 @@ namespace Aspose.Email.Storage.Mbox
 		private byte[] pending;
 		private bool afterEmpty = true;
 		private int lastLength;
+		private readonly MemoryStream lineBuffer = new MemoryStream();
 
 		public MboxrdStorageReader(Stream stream, bool leaveOpen)
 		{
@@ -493,17 +494,17 @@ namespace Aspose.Email.Storage.Mbox
 
 		private byte[] ReadLine()
 		{
-			MemoryStream line = new MemoryStream();
+			lineBuffer.SetLength(0);
 			int b;
 			while ((b = stream.ReadByte()) != -1)
 			{
-				line.WriteByte((byte)b);
+				lineBuffer.WriteByte((byte)b);
 				if (b == '\n')
 				{
 					break;
 				}
 			}
-			return line.Length == 0 ? null : line.ToArray();
+			return lineBuffer.Length == 0 ? null : lineBuffer.ToArray();
 		}
 	}
 

@@ -39,7 +39,8 @@ namespace IxnoVel.Tests
 		[Fact]
 		public void Naming_FollowsTheTenPatterns_AndCutsALongSubjectToThePathLimit()
 		{
-			MailMessage message = new MboxrdStorageReader(new MemoryStream(System.Text.Encoding.ASCII.GetBytes(Support.Message(1, subject: "Re: plan"))), false).ReadNextMessage();
+			MailMessage Read(string subject) => new MboxrdStorageReader(new MemoryStream(System.Text.Encoding.ASCII.GetBytes(Support.Message(1, subject: subject))), false).ReadNextMessage();
+			MailMessage message = Read("Re: plan");
 			MapiMessage mapi = MapiMessage.FromMailMessage(message);
 			string from = "_Alice Example_ _alice@example.com_";
 			string[] expected =
@@ -56,9 +57,7 @@ namespace IxnoVel.Tests
 
 			variables.nameType = 2;
 			variables.ext = ".eml";
-			string longSubject = new string('x', 300);
-			MailMessage longMessage = new MboxrdStorageReader(new MemoryStream(System.Text.Encoding.ASCII.GetBytes(Support.Message(1, subject: longSubject))), false).ReadNextMessage();
-			string path = Export.get_email_file_path_using_message(MapiMessage.FromMailMessage(longMessage), 1, "/tmp/out");
+			string path = Export.get_email_file_path_using_message(MapiMessage.FromMailMessage(Read(new string('x', 300))), 1, "/tmp/out");
 			Assert.Equal(259, path.Length);
 			Assert.StartsWith("/tmp/out/alice@example.com-xxx", path);
 			Assert.EndsWith("x-03-03-2026[1].eml", path);
