@@ -1021,6 +1021,7 @@ namespace IxnoVel
 						strStoredVal = mapiMessage.BodyHtml;
 					}
 
+					strStoredVal = strStoredVal.Replace("&", "&amp;");
 					strStoredVal = strStoredVal.Replace("<", "&lt;");
 					strStoredVal = strStoredVal.Replace(">", "&gt;");
 
@@ -1152,7 +1153,7 @@ namespace IxnoVel
 					iTemp2 += strTemp2.Length;
 					strXMLText = strXMLText.Remove(iTemp1, iTemp2 - iTemp1);
 					string strReadIn = string.Empty;
-					strReadIn = strTemp1 + " xml:space=\"preserve\">" + mapiMessage.Subject + strTemp2;
+					strReadIn = strTemp1 + " xml:space=\"preserve\">" + System.Security.SecurityElement.Escape(mapiMessage.Subject) + strTemp2;
 
 					strXMLText = strXMLText.Insert(iTemp1, strReadIn);
 				}
@@ -3456,7 +3457,7 @@ namespace IxnoVel
 				}
 				try
 				{
-					retString += Achar.ToString() + mapiMessageObj.Subject + Achar.ToString() + Bchar.ToString();
+					retString += Achar.ToString() + mapiMessageObj.Subject.Replace("\"", "") + Achar.ToString() + Bchar.ToString();
 				}
 				catch
 				{

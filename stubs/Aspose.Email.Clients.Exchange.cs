@@ -36,17 +36,19 @@ namespace Aspose.Email.Clients.Exchange
 			this.mailbox = Path.GetFullPath(mailbox);
 		}
 
+		//A mailbox folder that does not exist cannot be reached, as a mailbox the real client cannot log in to
 		public static IEWSClient GetEWSClient(string mailboxUri, string username, string password)
 		{
-			return new EWSClient(mailboxUri);
+			EWSClient client = new EWSClient(mailboxUri);
+			if (!Directory.Exists(client.mailbox))
+			{
+				throw new DirectoryNotFoundException("No mailbox at " + client.mailbox);
+			}
+			return client;
 		}
 
 		public ExchangeMailboxInfo GetMailboxInfo()
 		{
-			if (!Directory.Exists(mailbox))
-			{
-				throw new DirectoryNotFoundException("No mailbox at " + mailbox);
-			}
 			return new ExchangeMailboxInfo { RootUri = mailbox };
 		}
 

@@ -221,18 +221,26 @@ namespace Aspose.Email
 			return "<pre>" + WebUtility.HtmlEncode(text ?? string.Empty) + "</pre>";
 		}
 
-		//The text of an HTML body: its data, a line break for each <br> and paragraph end
+		private static readonly HtmlTagId[] hiddenTags = { HtmlTagId.Head, HtmlTagId.Title, HtmlTagId.Style, HtmlTagId.Script };
+		private static readonly HtmlTagId[] blockTags = { HtmlTagId.P, HtmlTagId.Div, HtmlTagId.H1, HtmlTagId.H2, HtmlTagId.H3, HtmlTagId.H4, HtmlTagId.H5, HtmlTagId.H6, HtmlTagId.LI, HtmlTagId.TR };
+
+		//The text of an HTML body: its data outside head, title, style and script, a line break for each <br> and block end
 		internal static string HtmlAsText(string html)
 		{
 			StringBuilder text = new StringBuilder();
 			HtmlTokenizer tokenizer = new HtmlTokenizer(new StringReader(html));
+			int hidden = 0;
 			while (tokenizer.ReadNextToken(out HtmlToken token))
 			{
-				if (token.Kind == HtmlTokenKind.Data)
+				if (token.Kind == HtmlTokenKind.Data && hidden == 0)
 				{
 					text.Append(((HtmlDataToken)token).Data);
 				}
-				else if (token is HtmlTagToken tag && (tag.Id == HtmlTagId.Br || (tag.Id == HtmlTagId.P && tag.IsEndTag)))
+				else if (token is HtmlTagToken tag && hiddenTags.Contains(tag.Id) && !tag.IsEmptyElement)
+				{
+					hidden = Math.Max(0, hidden + (tag.IsEndTag ? -1 : 1));
+				}
+				else if (token is HtmlTagToken block && (block.Id == HtmlTagId.Br || (block.IsEndTag && blockTags.Contains(block.Id))))
 				{
 					text.Append('\n');
 				}

@@ -2,6 +2,8 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
+using System.Xml.Linq;
+using Microsoft.VisualBasic.FileIO;
 using MimeKit;
 using Xunit;
 
@@ -10,12 +12,13 @@ namespace IxnoVel.Tests
 	//One test a file format, each run from the start on an mbox the test writes
 	public class FormatTests
 	{
+		private const string newsletter = "<html><head><title>Newsletter</title><style>p { color: red; }</style></head><body><div>First line</div><div>Second &amp; more</div><ul><li>one</li><li>two</li></ul></body></html>";
 		private readonly string dir = Support.Folder();
 		private readonly string mbox;
 
 		public FormatTests()
 		{
-			mbox = Support.Mbox(Path.Combine(dir, "Inbox.mbox"), Support.Message(1, cc: true), Support.Message(2, attach: true), Support.Message(3, html: true));
+			mbox = Support.Mbox(Path.Combine(dir, "Inbox.mbox"), Support.Message(1, cc: true), Support.Message(2, attach: true), Support.Message(3, html: "<html><body><p>Html body <b>3</b></p></body></html>"));
 		}
 
 		private string Export(string format, params string[] options)
@@ -26,9 +29,9 @@ namespace IxnoVel.Tests
 		}
 
 		[Fact]
-		public void Olm_FillsTheTemplateForEachMessage_AndPacksAZipWithRightCrcs()
+		public void Olm_FillsTheTemplateForEachMessage_AsWellFormedXml_AndPacksAZipWithRightCrcs()
 		{
-			string other = Support.Mbox(Path.Combine(dir, "Entwürfe.mbox"), Support.Message(4));
+			string other = Support.Mbox(Path.Combine(dir, "Entwürfe.mbox"), Support.Message(4, subject: "Fish & chips", html: newsletter));
 			string output = Path.Combine(dir, "olm");
 			Assert.Equal(0, Support.Run("OLM", mbox, other, "--to", output).code);
 
@@ -48,7 +51,13 @@ namespace IxnoVel.Tests
 				Assert.NotNull(zip.GetEntry(messages + "com.microsoft.__Attachments/report.pdf"));
 				string third = new StreamReader(zip.GetEntry(messages + "message_2.xml").Open()).ReadToEnd();
 				Assert.Contains("<OPFMessageGetHasHTML xml:space=\"preserve\">1</OPFMessageGetHasHTML>", third);
-				Assert.NotNull(zip.GetEntry("Local/com.microsoft.__Messages/Entwürfe/message_0.xml"));
+				foreach (ZipArchiveEntry entry in zip.Entries.Where(e => e.Name.StartsWith("message_")))
+				{
+					XDocument.Load(entry.Open());
+				}
+				XDocument fish = XDocument.Load(zip.GetEntry("Local/com.microsoft.__Messages/Entwürfe/message_0.xml").Open());
+				Assert.Equal("Fish & chips", fish.Descendants("OPFMessageCopySubject").Single().Value);
+				Assert.Contains("Second &amp; more", fish.Descendants("OPFMessageCopyHTMLBody").Single().Value);
 			}
 		}
 
@@ -166,7 +175,9 @@ namespace IxnoVel.Tests
 		[Fact]
 		public void Csv_WritesTheHeaderThenARowAMessage_WithAttachmentsBeside()
 		{
-			string output = Export("CSV");
+			string other = Support.Mbox(Path.Combine(dir, "Other.mbox"), Support.Message(4, subject: "Re: \"Budget\" review", html: newsletter));
+			string output = Path.Combine(dir, "csv");
+			Assert.Equal(0, Support.Run("CSV", mbox, other, "--to", output).code);
 
 			string[] rows = File.ReadAllText(Path.Combine(output, "Inbox.csv")).Split("\r\n");
 			Assert.Equal("\"Date\",\"Subject\",\"Body\",\"From:\",\"To:\",\"CC:\",\"Attachments:\",\"Attachments Path:\"", rows[0]);
@@ -174,6 +185,14 @@ namespace IxnoVel.Tests
 			Assert.EndsWith("\"Hello 1\",\"Body text 1\nFrom the quoted line\n\",\"alice@example.com\",\"Bob\",\"Carol\",\"\",", rows[1]);
 			Assert.EndsWith("\"alice@example.com\",\"Bob\",\"\",\"report.pdf; \",\"" + Path.Combine(output, "Attachments") + "\",", rows[2]);
 			Assert.Equal(Support.attachment, File.ReadAllBytes(Path.Combine(output, "Attachments", "report.pdf")));
+			using (TextFieldParser csv = new TextFieldParser(Path.Combine(output, "Other.csv")) { Delimiters = new[] { "," } })
+			{
+				Assert.Equal(8, csv.ReadFields().Length);
+				string[] row = csv.ReadFields();
+				Assert.Equal(8, row.Length);
+				Assert.Equal("Re: Budget review", row[1]);
+				Assert.Equal("First line\nSecond & more\none\ntwo", row[2].TrimEnd());
+			}
 		}
 
 		private static MimeMessage[] ReadMbox(string path)

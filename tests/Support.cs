@@ -20,8 +20,8 @@ namespace IxnoVel.Tests
 			return Directory.CreateTempSubdirectory("ixnovel-test-").FullName;
 		}
 
-		//Message number i as an mbox entry, with a Cc, a PDF attachment or an HTML body on request
-		public static string Message(int i, bool cc = false, bool attach = false, bool html = false, string subject = null)
+		//Message number i as an mbox entry, with a Cc, a PDF attachment or the given HTML body on request
+		public static string Message(int i, bool cc = false, bool attach = false, string html = null, string subject = null)
 		{
 			StringBuilder m = new StringBuilder("From alice@example.com Tue Mar  3 09:01:05 2026\n");
 			m.Append("From: Alice Example <alice@example.com>\nTo: Bob <bob@example.org>\n");
@@ -34,9 +34,9 @@ namespace IxnoVel.Tests
 				m.Append("--b\nContent-Type: application/pdf\nContent-Disposition: attachment; filename=report.pdf\nContent-Transfer-Encoding: base64\n\n");
 				m.Append(Convert.ToBase64String(attachment) + "\n--b--\n");
 			}
-			else if (html)
+			else if (html != null)
 			{
-				m.Append("Content-Type: text/html\n\n<html><body><p>Html body <b>" + i + "</b></p></body></html>\n");
+				m.Append("Content-Type: text/html\n\n" + html + "\n");
 			}
 			else
 			{

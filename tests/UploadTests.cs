@@ -62,7 +62,7 @@ namespace IxnoVel.Tests
 
 			Assert.Equal(0, Support.Run("Office365", Path.Combine(dir, "Mail"), "--server", mailbox, "--user", "u", "--password", "p", "--root", "Imported").code);
 			Assert.Equal(0, Support.Run("Office365", Path.Combine(dir, "Mail"), "--server", mailbox, "--user", "u", "--password", "p", "--root", "Imported").code);
-			Assert.Equal(0, Support.Run("Office365", Path.Combine(dir, "Mail"), "--server", missing, "--user", "u", "--password", "p").code);
+			Assert.Equal(1, Support.Run("Office365", Path.Combine(dir, "Mail"), "--server", missing, "--user", "u", "--password", "p").code);
 
 			Assert.Equal(new[] { Path.Combine(mailbox, "Imported") }, Directory.GetDirectories(mailbox));
 			string[] inbox = Directory.GetFiles(Path.Combine(mailbox, "Imported", "Mail", "Work", "Inbox"), "*.eml").OrderBy(f => f).ToArray();
