@@ -82,7 +82,7 @@ namespace IxnoVel.Tests
 			string dir = Support.Folder();
 			string mbox = Support.Mbox(Path.Combine(dir, "Inbox.mbox"), Support.Messages(25));
 			string output = Path.Combine(dir, "out");
-			ProcessStartInfo start = new ProcessStartInfo("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "IxnoVel.dll"), "TXT", mbox, "--to", output }) { RedirectStandardOutput = true };
+			ProcessStartInfo start = new ProcessStartInfo("env", new[] { "--default-signal=INT", "dotnet", Path.Combine(AppContext.BaseDirectory, "IxnoVel.dll"), "TXT", mbox, "--to", output }) { RedirectStandardOutput = true };
 			using (Process export = Process.Start(start))
 			{
 				Task<string> printed = export.StandardOutput.ReadToEndAsync();
