@@ -106,6 +106,7 @@ namespace IxnoVel
 				}
 				catch
 				{
+					th.Join();
 					continue;
 				}
 
@@ -128,7 +129,7 @@ namespace IxnoVel
 					catch
 					{
 						message = reader.ReadNextMessage();
-						message.BodyEncoding = Encoding.UTF8;
+						message?.BodyEncoding = Encoding.UTF8;
 						continue;
 					}
 					try
@@ -156,6 +157,7 @@ namespace IxnoVel
 				variables.totExportedCountlist.Insert(variables.fileCount, variables.emailCount);
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 
+				th.Join();
 				Log.WriteLog("Total Messages Converted : " + variables.emailCount.ToString() + "/" + variables.totItenCountlist[variables.fileCount].ToString());
 				variables.fileCount += 1;
 
@@ -299,6 +301,14 @@ namespace IxnoVel
 				//index number
 				sFileName = iFileNo.ToString();
 			}
+			//a name already taken in the folder gets a number, as the PDF, TXT and attachment names do
+			string sTakenName = sFileName;
+			int iTaken = 0;
+			while (File.Exists(destPath + Path.DirectorySeparatorChar + sFileName + variables.ext))
+			{
+				sFileName = sTakenName + "_" + iTaken.ToString();
+				iTaken++;
+			}
 			return sFileName;
 
 		}
@@ -362,6 +372,7 @@ namespace IxnoVel
 				}
 				catch
 				{
+					th.Join();
 					continue;
 				}
 
@@ -385,7 +396,7 @@ namespace IxnoVel
 					catch
 					{
 						message = reader.ReadNextMessage();
-						message.BodyEncoding = Encoding.UTF8;
+						message?.BodyEncoding = Encoding.UTF8;
 						continue;
 					}
 					try
@@ -413,6 +424,7 @@ namespace IxnoVel
 				variables.exportStatus = "Completed"; ;
 				variables.totExportedCountlist.Insert(variables.fileCount, variables.emailCount);
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
+				th.Join();
 				Log.WriteLog("Total Messages Converted : " + variables.emailCount.ToString() + "/" + variables.totItenCountlist[variables.fileCount].ToString());
 				variables.fileCount += 1;
 				
@@ -862,7 +874,7 @@ namespace IxnoVel
 								{
 									strAttFileName = att.FileName;
 								}
-								string strAttPath = strAttachmentFolder + "/" + strAttFileName;
+								string strAttPath = strAttachmentFolder + "/" + Path.GetFileName(strAttFileName);
 
 								att.Save(strAttPath);
 								if (File.Exists(strAttPath))
@@ -923,7 +935,7 @@ namespace IxnoVel
 					{
 						try
 						{
-							string strAttPath = strAttachmentFolder + "/" + att.Name;
+							string strAttPath = strAttachmentFolder + "/" + Path.GetFileName(att.Name);
 
 							att.Save(strAttPath);
 							if (File.Exists(strAttPath))
@@ -1386,6 +1398,8 @@ namespace IxnoVel
 				}
 				catch (Exception e)
 				{
+					outputStorage?.Dispose();
+					th.Join();
 					continue;
 				}
 				while (message != null)
@@ -1406,7 +1420,7 @@ namespace IxnoVel
 					catch (Exception e)
 					{
 						message = reader.ReadNextMessage();
-						message.BodyEncoding = Encoding.UTF8;
+						message?.BodyEncoding = Encoding.UTF8;
 						continue;
 					}
 					if (variables.stopExport == true)
@@ -1430,6 +1444,7 @@ namespace IxnoVel
 					variables.totExportedCountlist.Insert(variables.fileCount, variables.emailCount);
 					variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 				}
+				outputStorage?.Dispose();
 				variables.exportStatus = "Completed";
 				variables.totExportedCountlist.Insert(variables.fileCount, variables.emailCount);
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
@@ -1437,12 +1452,14 @@ namespace IxnoVel
 				{
 					break;
 				}
+				th.Join();
 				Log.WriteLog("Total Messages Converted : " + variables.emailCount.ToString() + "/" + variables.totItenCountlist[variables.fileCount].ToString());
 				variables.fileCount += 1;
 
 
 
 			}
+			outputPersonalStorage?.Dispose();
 			variables.exportStatus = "";
 			Log.WriteLog("\n");
 			Log.WriteLog("Destination Path : " + variables.destination);
@@ -1515,6 +1532,7 @@ namespace IxnoVel
 				}
 				catch
 				{
+					th.Join();
 					continue;
 				}
 
@@ -1563,7 +1581,7 @@ namespace IxnoVel
 						catch
 						{
 							message = reader.ReadNextMessage();
-							message.BodyEncoding = Encoding.UTF8;
+							message?.BodyEncoding = Encoding.UTF8;
 							if (File.Exists(savingname))
 							{
 								File.Delete(savingname);
@@ -1739,7 +1757,7 @@ namespace IxnoVel
 					catch
 					{
 						message = reader.ReadNextMessage();
-						message.BodyEncoding = Encoding.UTF8;
+						message?.BodyEncoding = Encoding.UTF8;
 						continue;
 					}
 					if (variables.stopExport == true)
@@ -1773,6 +1791,7 @@ namespace IxnoVel
 				variables.totExportedCountlist.Insert(variables.fileCount, variables.emailCount);
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 
+				th.Join();
 				Log.WriteLog("Total Messages Converted : " + variables.emailCount.ToString() + "/" + variables.totItenCountlist[variables.fileCount].ToString());
 				variables.fileCount += 1;
 			}
@@ -1847,6 +1866,7 @@ namespace IxnoVel
 				}
 				catch
 				{
+					th.Join();
 					continue;
 				}
 
@@ -1896,7 +1916,7 @@ namespace IxnoVel
 						catch
 						{
 							message = reader.ReadNextMessage();
-							message.BodyEncoding = Encoding.UTF8;
+							message?.BodyEncoding = Encoding.UTF8;
 							if (File.Exists(savingname))
 							{
 								File.Delete(savingname);
@@ -2013,7 +2033,7 @@ namespace IxnoVel
 					catch
 					{
 						message = reader.ReadNextMessage();
-						message.BodyEncoding = Encoding.UTF8;
+						message?.BodyEncoding = Encoding.UTF8;
 						continue;
 					}
 					if (variables.stopExport == true)
@@ -2047,6 +2067,7 @@ namespace IxnoVel
 				variables.totExportedCountlist.Insert(variables.fileCount, variables.emailCount);
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 
+				th.Join();
 				Log.WriteLog("Total Messages Converted : " + variables.emailCount.ToString() + "/" + variables.totItenCountlist[variables.fileCount].ToString());
 				variables.fileCount += 1;
 			}
@@ -2120,6 +2141,7 @@ namespace IxnoVel
 				}
 				catch
 				{
+					th.Join();
 					continue;
 				}
 
@@ -2169,7 +2191,7 @@ namespace IxnoVel
 						catch
 						{
 							message = reader.ReadNextMessage();
-							message.BodyEncoding = Encoding.UTF8;
+							message?.BodyEncoding = Encoding.UTF8;
 							if (File.Exists(savingname))
 							{
 								File.Delete(savingname);
@@ -2287,7 +2309,7 @@ namespace IxnoVel
 					catch
 					{
 						message = reader.ReadNextMessage();
-						message.BodyEncoding = Encoding.UTF8;
+						message?.BodyEncoding = Encoding.UTF8;
 						continue;
 					}
 					if (variables.stopExport == true)
@@ -2321,6 +2343,7 @@ namespace IxnoVel
 				variables.totExportedCountlist.Insert(variables.fileCount, variables.emailCount);
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 
+				th.Join();
 				Log.WriteLog("Total Messages Converted : " + variables.emailCount.ToString() + "/" + variables.totItenCountlist[variables.fileCount].ToString());
 				variables.fileCount += 1;
 			}
@@ -2394,6 +2417,7 @@ namespace IxnoVel
 				}
 				catch
 				{
+					th.Join();
 					continue;
 				}
 
@@ -2505,7 +2529,7 @@ namespace IxnoVel
 					catch
 					{
 						message = reader.ReadNextMessage();
-						message.BodyEncoding = Encoding.UTF8;
+						message?.BodyEncoding = Encoding.UTF8;
 						continue;
 					}
 					if (variables.stopExport == true)
@@ -2534,6 +2558,7 @@ namespace IxnoVel
 				variables.totExportedCountlist.Insert(variables.fileCount, variables.emailCount);
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 
+				th.Join();
 				Log.WriteLog("Total Messages Converted : " + variables.emailCount.ToString() + "/" + variables.totItenCountlist[variables.fileCount].ToString());
 				variables.fileCount += 1;
 			}
@@ -2610,6 +2635,7 @@ namespace IxnoVel
 				}
 				catch
 				{
+					th.Join();
 					continue;
 				}
 
@@ -2717,7 +2743,7 @@ namespace IxnoVel
 					catch
 					{
 						message = reader.ReadNextMessage();
-						message.BodyEncoding = Encoding.UTF8;
+						message?.BodyEncoding = Encoding.UTF8;
 						continue;
 					}
 					if (variables.stopExport == true)
@@ -2745,6 +2771,7 @@ namespace IxnoVel
 				variables.totExportedCountlist.Insert(variables.fileCount, variables.emailCount);
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 
+				th.Join();
 				Log.WriteLog("Total Messages Converted : " + variables.emailCount.ToString() + "/" + variables.totItenCountlist[variables.fileCount].ToString());
 				variables.fileCount += 1;
 			}
@@ -2780,7 +2807,7 @@ namespace IxnoVel
 
 					foreach (var folder in track)
 					{
-						if (folder == mboxname)
+						if (folder == mboxname && destpath1 == Path.Combine(variables.destination, Path.GetDirectoryName(h.Tag)))
 						{
 							break;
 						}
@@ -2818,7 +2845,7 @@ namespace IxnoVel
 							Directory.CreateDirectory(destpath1);
 						}
 					}
-					destpath = destpath1.Replace((Path.GetFileName(destpath1)), "") + Path.DirectorySeparatorChar.ToString() + mboxname + variables.ext;
+					destpath = Path.GetDirectoryName(destpath1) + Path.DirectorySeparatorChar.ToString() + mboxname + variables.ext;
 				}
 				using (Stream output_file = new FileStream(destpath, FileMode.Create))
 				{
@@ -2854,6 +2881,7 @@ namespace IxnoVel
 						}
 						catch
 						{
+							th.Join();
 							continue;
 						}
 						while (message != null)
@@ -2876,7 +2904,7 @@ namespace IxnoVel
 							catch (Exception e)
 							{
 								message = reader.ReadNextMessage();
-								message.BodyEncoding = Encoding.UTF8;
+								message?.BodyEncoding = Encoding.UTF8;
 								continue;
 							}
 							if (variables.stopExport == true)
@@ -2895,7 +2923,7 @@ namespace IxnoVel
 
 							}
 						}
-
+						th.Join();
 					}
 				}
 				if (variables.stopExport == true)
@@ -2941,7 +2969,7 @@ namespace IxnoVel
 
 				foreach (var folder in track)
 				{
-					if (folder == mboxname)
+					if (folder == mboxname && destpath1 == Path.Combine(variables.destination, Path.GetDirectoryName(h.Tag)))
 					{
 						break;
 					}
@@ -2979,6 +3007,7 @@ namespace IxnoVel
 				}
 				catch
 				{
+					th.Join();
 					continue;
 				}
 				while (message != null)
@@ -3010,7 +3039,7 @@ namespace IxnoVel
 					catch
 					{
 						message = reader.ReadNextMessage();
-						message.BodyEncoding = Encoding.UTF8;
+						message?.BodyEncoding = Encoding.UTF8;
 						continue;
 					}
 					try
@@ -3026,7 +3055,7 @@ namespace IxnoVel
 					catch
 					{
 						message = reader.ReadNextMessage();
-						message.BodyEncoding = Encoding.UTF8;
+						message?.BodyEncoding = Encoding.UTF8;
 						continue;
 					}
 					string writeStr = string.Empty;
@@ -3040,7 +3069,7 @@ namespace IxnoVel
 					catch
 					{
 						message = reader.ReadNextMessage();
-						message.BodyEncoding = Encoding.UTF8;
+						message?.BodyEncoding = Encoding.UTF8;
 						continue;
 					}
 
@@ -3069,6 +3098,7 @@ namespace IxnoVel
 				variables.exportStatus = "Completed"; ;
 				variables.totExportedCountlist.Insert(variables.fileCount, variables.emailCount);
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
+				th.Join();
 				Log.WriteLog("Total Messages Converted : " + variables.emailCount.ToString() + "/" + variables.totItenCountlist[variables.fileCount].ToString());
 				variables.fileCount += 1;
 			}
@@ -3185,6 +3215,7 @@ namespace IxnoVel
 				}
 				catch
 				{
+					th.Join();
 					continue;
 				}
 				while (message != null)
@@ -3203,7 +3234,7 @@ namespace IxnoVel
 					catch (Exception e)
 					{
 						message = reader.ReadNextMessage();
-						message.BodyEncoding = Encoding.UTF8;
+						message?.BodyEncoding = Encoding.UTF8;
 						continue;
 					}
 					try
@@ -3230,6 +3261,7 @@ namespace IxnoVel
 				variables.exportStatus = "Completed"; ;
 				variables.totExportedCountlist.Insert(variables.fileCount, variables.emailCount);
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
+				th.Join();
 				Log.WriteLog("Total Messages Converted : " + variables.emailCount.ToString() + "/" + variables.totItenCountlist[variables.fileCount].ToString());
 				variables.fileCount += 1;
 			}
@@ -3327,6 +3359,7 @@ namespace IxnoVel
 				}
 				catch
 				{
+					th.Join();
 					continue;
 				}
 				while (message != null)
@@ -3345,7 +3378,7 @@ namespace IxnoVel
 					catch (Exception e)
 					{
 						message = reader.ReadNextMessage();
-						message.BodyEncoding = Encoding.UTF8;
+						message?.BodyEncoding = Encoding.UTF8;
 						continue;
 					}
 					if (variables.stopExport == true)
@@ -3371,6 +3404,7 @@ namespace IxnoVel
 				variables.exportStatus = "Completed"; ;
 				variables.totExportedCountlist.Insert(variables.fileCount, variables.emailCount);
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
+				th.Join();
 				Log.WriteLog("Total Messages Converted : " + variables.emailCount.ToString() + "/" + variables.totItenCountlist[variables.fileCount].ToString());
 				variables.fileCount += 1;
 				if (variables.stopExport == true)

@@ -1,6 +1,7 @@
 // Plain stand-in for the PST store of Aspose.Email (Aspose.Email.Storage.Pst): no served package writes
 // Outlook's PST format. The store is a ZIP archive of the folder tree, one folder entry a folder and one
-// .eml a message, written through at each call since savetopst never closes it.
+// .eml a message, written through at each call, so that closing it has nothing left to write.
+using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -13,7 +14,7 @@ namespace Aspose.Email.Storage.Pst
 		Unicode
 	}
 
-	public class PersonalStorage
+	public class PersonalStorage : IDisposable
 	{
 		private readonly string path;
 
@@ -41,6 +42,11 @@ namespace Aspose.Email.Storage.Pst
 			{
 			}
 			return new PersonalStorage(path);
+		}
+
+		//every call has written its change through and closed the archive
+		public void Dispose()
+		{
 		}
 	}
 

@@ -31,7 +31,8 @@ namespace IxnoVel.Tests
 		[Fact]
 		public void Olm_FillsTheTemplateForEachMessage_AsWellFormedXml_AndPacksAZipWithRightCrcs()
 		{
-			string other = Support.Mbox(Path.Combine(dir, "Entwürfe.mbox"), Support.Message(4, subject: "Fish & chips", html: newsletter));
+			string escaping = Support.Message(5, attach: true).Replace("filename=report.pdf", "filename=\"../../../../../escaped.pdf\"").Replace("Body text 5", "See ../../../../../escaped.pdf");
+			string other = Support.Mbox(Path.Combine(dir, "Entwürfe.mbox"), Support.Message(4, subject: "Fish & chips", html: newsletter), escaping);
 			string output = Path.Combine(dir, "olm");
 			Assert.Equal(0, Support.Run("OLM", mbox, other, "--to", output).code);
 
@@ -58,6 +59,8 @@ namespace IxnoVel.Tests
 				XDocument fish = XDocument.Load(zip.GetEntry("Local/com.microsoft.__Messages/Entwürfe/message_0.xml").Open());
 				Assert.Equal("Fish & chips", fish.Descendants("OPFMessageCopySubject").Single().Value);
 				Assert.Contains("Second &amp; more", fish.Descendants("OPFMessageCopyHTMLBody").Single().Value);
+				Assert.NotNull(zip.GetEntry("Local/com.microsoft.__Messages/Entwürfe/com.microsoft.__Attachments/escaped.pdf"));
+				Assert.False(File.Exists(Path.Combine(dir, "escaped.pdf")));
 			}
 		}
 
@@ -158,10 +161,12 @@ namespace IxnoVel.Tests
 		public void Mbox_KeepsTheMessagesInMboxrdForm_AndThunderbirdNestsThemInSbdFolders()
 		{
 			Support.Mbox(Path.Combine(dir, "Mail", "Work", "Inbox.mbox"), Support.Messages(2));
+			Support.Mbox(Path.Combine(dir, "Mail", "Work", "Work.mbox"), Support.Messages(1));
 			string output = Export("MBOX");
 			string thunderbird = Path.Combine(dir, "bird");
 
 			Assert.Equal(0, Support.Run("Thunderbird", Path.Combine(dir, "Mail"), "--to", thunderbird).code);
+			Assert.Equal(0, Support.Run("MBOX", Path.Combine(dir, "Mail"), "--to", output).code);
 
 			string written = File.ReadAllText(Path.Combine(output, "Inbox.mbox"));
 			Assert.Equal(3, written.Split('\n').Count(l => l.StartsWith("From ")));
@@ -170,14 +175,19 @@ namespace IxnoVel.Tests
 			MimeMessage[] again = ReadMbox(Path.Combine(output, "Inbox.mbox"));
 			Assert.Equal(new[] { "Hello 1", "Hello 2", "Hello 3" }, again.Select(m => m.Subject));
 			Assert.Equal(2, ReadMbox(Path.Combine(thunderbird, "MBOXConverter_bird.sbd", "Mail.sbd", "Work.sbd", "Inbox.mbox")).Length);
+			Assert.Single(ReadMbox(Path.Combine(thunderbird, "MBOXConverter_bird.sbd", "Mail.sbd", "Work.sbd", "Work.mbox")));
+			Assert.Single(ReadMbox(Path.Combine(output, "Mail", "Work", "Work.mbox")));
 		}
 
 		[Fact]
 		public void Csv_WritesTheHeaderThenARowAMessage_WithAttachmentsBeside()
 		{
 			string other = Support.Mbox(Path.Combine(dir, "Other.mbox"), Support.Message(4, subject: "Re: \"Budget\" review", html: newsletter));
+			Support.Mbox(Path.Combine(dir, "Mail", "Work", "Work.mbox"), Support.Messages(1));
 			string output = Path.Combine(dir, "csv");
 			Assert.Equal(0, Support.Run("CSV", mbox, other, "--to", output).code);
+			Assert.Equal(0, Support.Run("CSV", Path.Combine(dir, "Mail"), "--to", output).code);
+			Assert.Equal(2, File.ReadAllText(Path.Combine(output, "Mail", "Work", "Work.csv")).Split("\r\n").Length);
 
 			string[] rows = File.ReadAllText(Path.Combine(output, "Inbox.csv")).Split("\r\n");
 			Assert.Equal("\"Date\",\"Subject\",\"Body\",\"From:\",\"To:\",\"CC:\",\"Attachments:\",\"Attachments Path:\"", rows[0]);

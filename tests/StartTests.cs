@@ -22,6 +22,7 @@ namespace IxnoVel.Tests
 			Support.Mbox(Path.Combine(dir, "Mail", "Work", "Inbox.mbox"), Support.Message(1, cc: true), Support.Message(2, attach: true));
 			Support.Mbox(Path.Combine(dir, "Mail", "Big.mbox"), Support.Messages(30));
 			Support.Mbox(Path.Combine(dir, "Mail", "Zero.mbox"));
+			string twice = Support.Mbox(Path.Combine(dir, "Twice.mbox"), Support.Message(1), Support.Message(1), Support.Message(3, subject: new string('x', 300)));
 
 			var (code, output) = Support.Run("EML", Path.Combine(dir, "Mail"), "--to", Path.Combine(dir, "out"), "--naming", "9");
 
@@ -29,6 +30,8 @@ namespace IxnoVel.Tests
 			Assert.Contains("Total Messages Converted : 25/30", output);
 			Assert.Contains("Total Messages Converted : 2/2", output);
 			Assert.Equal(25, Directory.GetFiles(Path.Combine(dir, "out", "Mail", "Big"), "*.eml").Length);
+			Assert.Equal(0, Support.Run("EML", twice, "--to", Path.Combine(dir, "twice")).code);
+			Assert.Equal(new[] { "Hello 1_3-3-2026.eml", "Hello 1_3-3-2026_0.eml" }, Directory.GetFiles(Path.Combine(dir, "twice", "Twice")).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
 			MimeMessage second = MimeMessage.Load(Path.Combine(dir, "out", "Mail", "Work", "Inbox", "2.eml"));
 			Assert.Equal("Hello 2", second.Subject);
 			Assert.Equal("alice@example.com", second.From.Mailboxes.Single().Address);
