@@ -86,7 +86,7 @@ namespace IxnoVel
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 				variables.totExportedCountlist.Insert(variables.fileCount, 0);
 				variables.mboxfilesList.Insert(variables.fileCount, h.FullPath);
-				variables.totItenCountlist.Insert(variables.fileCount, 0);
+				variables.totItemCountlist.Insert(variables.fileCount, 0);
 
 				variables.fileCountdisp += 1;
 
@@ -158,7 +158,7 @@ namespace IxnoVel
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 
 				th.Join();
-				Log.WriteLog("Total Messages Converted : " + variables.emailCount.ToString() + "/" + variables.totItenCountlist[variables.fileCount].ToString());
+				Log.WriteLog("Total Messages Converted : " + variables.emailCount.ToString() + "/" + variables.totItemCountlist[variables.fileCount].ToString());
 				variables.fileCount += 1;
 
 			}
@@ -356,7 +356,7 @@ namespace IxnoVel
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 				variables.totExportedCountlist.Insert(variables.fileCount, 0);
 				variables.mboxfilesList.Insert(variables.fileCount, h.FullPath);
-				variables.totItenCountlist.Insert(variables.fileCount, 0);
+				variables.totItemCountlist.Insert(variables.fileCount, 0);
 				variables.fileCountdisp += 1;
 				Aspose.Email.Storage.Mbox.MboxrdStorageReader reader;
 				reader = new Aspose.Email.Storage.Mbox.MboxrdStorageReader(new FileStream(h.FullPath, FileMode.Open, FileAccess.Read), false);
@@ -425,7 +425,7 @@ namespace IxnoVel
 				variables.totExportedCountlist.Insert(variables.fileCount, variables.emailCount);
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 				th.Join();
-				Log.WriteLog("Total Messages Converted : " + variables.emailCount.ToString() + "/" + variables.totItenCountlist[variables.fileCount].ToString());
+				Log.WriteLog("Total Messages Converted : " + variables.emailCount.ToString() + "/" + variables.totItemCountlist[variables.fileCount].ToString());
 				variables.fileCount += 1;
 				
 			}
@@ -531,8 +531,8 @@ namespace IxnoVel
 						byte[] Extra = { 0x14, 0x00 };
 						fs.Write(Extra, 0, 2);//LocalExtra
 
-						byte[] brr = System.Text.Encoding.UTF8.GetBytes(filestrPath);
-						fs.Write(brr, 0, brr.Length);//file name
+						byte[] nameBytes = System.Text.Encoding.UTF8.GetBytes(filestrPath);
+						fs.Write(nameBytes, 0, nameBytes.Length);//file name
 
 						byte[] LocalExtraBytes = { 0x01, 0x00, 0x10, 0x00 };
 						fs.Write(LocalExtraBytes, 0, 4);//Local Extra Bytes
@@ -650,8 +650,8 @@ namespace IxnoVel
 						byte[] COFExtraBytes = { 0xED, 0x41, 0xFF, 0xFF, 0xFF, 0xFF };
 						fs.Write(COFExtraBytes, 0, 6);
 
-						byte[] brr = System.Text.Encoding.UTF8.GetBytes(filestrPath);
-						fs.Write(brr, 0, brr.Length);//filename
+						byte[] nameBytes = System.Text.Encoding.UTF8.GetBytes(filestrPath);
+						fs.Write(nameBytes, 0, nameBytes.Length);//filename
 
 						byte[] LocalExtraBytes = { 0x01, 0x00, 0x18, 0x00 };
 						fs.Write(LocalExtraBytes, 0, 4);
@@ -700,8 +700,8 @@ namespace IxnoVel
 				{
 
 				}
-				byte[] thrdCas = new byte[8];
-				fs.Write(thrdCas, 0, 8);
+				byte[] zeroBytes = new byte[8];
+				fs.Write(zeroBytes, 0, 8);
 
 				byte[] numOfEntry = new byte[4];
 				numOfEntry[3] = (byte)((olmOffsetList.Count >> 24) & 0xff);
@@ -710,10 +710,10 @@ namespace IxnoVel
 				numOfEntry[0] = (byte)((olmOffsetList.Count >> 0) & 0xff);
 
 				fs.Write(numOfEntry, 0, 4);
-				fs.Write(thrdCas, 0, 4);
+				fs.Write(zeroBytes, 0, 4);
 
 				fs.Write(numOfEntry, 0, 4);
-				fs.Write(thrdCas, 0, 4);
+				fs.Write(zeroBytes, 0, 4);
 
 				byte[] tlenCOFBytes = new byte[8];
 				tlenCOFBytes[7] = (byte)(((ulong)(lenCOFBytes - lentotalBytes) >> 56) & 0xFF);
@@ -748,7 +748,7 @@ namespace IxnoVel
 				{
 
 				}
-				fs.Write(thrdCas, 0, 4);
+				fs.Write(zeroBytes, 0, 4);
 
 				olenCOFBytes[7] = (byte)(((ulong)lenCOFBytes >> 56) & 0xFF);
 				olenCOFBytes[6] = (byte)(((ulong)lenCOFBytes >> 48) & 0xFF);
@@ -762,7 +762,7 @@ namespace IxnoVel
 				fs.Write(olenCOFBytes, 0, 8);
 
 				fs.WriteByte(0x01);
-				fs.Write(thrdCas, 0, 3);
+				fs.Write(zeroBytes, 0, 3);
 
 				byte[] headerFourth =
 						{
@@ -1101,20 +1101,20 @@ namespace IxnoVel
 					strXMLText = strXMLText.Remove(iTemp1, iTemp2 - iTemp1);
 
 
-					string strCCAdd = "<OPFMessageCopyFromAddresses xml:space=\"preserve\">";
+					string strFromAdd = "<OPFMessageCopyFromAddresses xml:space=\"preserve\">";
 					for (int fromCust = 0; fromCust < mailMessage.From.Count; fromCust++)
 					{
 						string name = mailMessage.From[fromCust].User;
 						string email = mailMessage.From[fromCust].Address;
 
-						strCCAdd += "<emailAddress xml:space=\"preserve\" ";
+						strFromAdd += "<emailAddress xml:space=\"preserve\" ";
 
-						strCCAdd = strCCAdd + "OPFContactEmailAddressAddress=\"" + email + "\" ";
-						strCCAdd = strCCAdd + "OPFContactEmailAddressName=\"" + name + "\" ";
-						strCCAdd += "OPFContactEmailAddressType=\"0\"></emailAddress>";
+						strFromAdd = strFromAdd + "OPFContactEmailAddressAddress=\"" + email + "\" ";
+						strFromAdd = strFromAdd + "OPFContactEmailAddressName=\"" + name + "\" ";
+						strFromAdd += "OPFContactEmailAddressType=\"0\"></emailAddress>";
 					}
-					strCCAdd += "</OPFMessageCopyFromAddresses>";
-					strXMLText = strXMLText.Insert(iTemp1, strCCAdd);
+					strFromAdd += "</OPFMessageCopyFromAddresses>";
+					strXMLText = strXMLText.Insert(iTemp1, strFromAdd);
 				}
 				catch (Exception e)
 				{
@@ -1377,7 +1377,7 @@ namespace IxnoVel
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 				variables.totExportedCountlist.Insert(variables.fileCount, 0);
 				variables.mboxfilesList.Insert(variables.fileCount, h.FullPath);
-				variables.totItenCountlist.Insert(variables.fileCount, 0);
+				variables.totItemCountlist.Insert(variables.fileCount, 0);
 				variables.fileCountdisp += 1;
 
 				Aspose.Email.Storage.Mbox.MboxrdStorageReader reader;
@@ -1453,7 +1453,7 @@ namespace IxnoVel
 					break;
 				}
 				th.Join();
-				Log.WriteLog("Total Messages Converted : " + variables.emailCount.ToString() + "/" + variables.totItenCountlist[variables.fileCount].ToString());
+				Log.WriteLog("Total Messages Converted : " + variables.emailCount.ToString() + "/" + variables.totItemCountlist[variables.fileCount].ToString());
 				variables.fileCount += 1;
 
 
@@ -1503,7 +1503,7 @@ namespace IxnoVel
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 				variables.totExportedCountlist.Insert(variables.fileCount, 0);
 				variables.mboxfilesList.Insert(variables.fileCount, h.FullPath);
-				variables.totItenCountlist.Insert(variables.fileCount, 0);
+				variables.totItemCountlist.Insert(variables.fileCount, 0);
 
 				variables.fileCountdisp += 1;
 
@@ -1701,9 +1701,9 @@ namespace IxnoVel
 
 						//Add attachments
 						PdfReader pdfReader = new PdfReader(pdfPath);
-						PdfWriter pseWriter = new PdfWriter(savedPath,
+						PdfWriter pdfWriter = new PdfWriter(savedPath,
 														new WriterProperties().SetPdfVersion(PdfVersion.PDF_2_0));
-						PdfDocument pdfDoc = new PdfDocument(pdfReader, pseWriter);
+						PdfDocument pdfDoc = new PdfDocument(pdfReader, pdfWriter);
 						Document ddoc = new Document(pdfDoc);
 						try
 						{
@@ -1713,10 +1713,10 @@ namespace IxnoVel
 								{
 									FileInfo fileInfo = new FileInfo(filePath);
 									byte[] strAttFileBytes = File.ReadAllBytes(filePath);
-									PdfFileSpec pseStrFile = PdfFileSpec.CreateEmbeddedFileSpec(pdfDoc, strAttFileBytes,
+									PdfFileSpec fileSpec = PdfFileSpec.CreateEmbeddedFileSpec(pdfDoc, strAttFileBytes,
 																								  null, fileInfo.Name,
 																								  null, null, null);
-									pdfDoc.AddFileAttachment(fileInfo.Name, pseStrFile);
+									pdfDoc.AddFileAttachment(fileInfo.Name, fileSpec);
 									if (File.Exists(filePath))
 									{
 										File.Delete(filePath);
@@ -1792,7 +1792,7 @@ namespace IxnoVel
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 
 				th.Join();
-				Log.WriteLog("Total Messages Converted : " + variables.emailCount.ToString() + "/" + variables.totItenCountlist[variables.fileCount].ToString());
+				Log.WriteLog("Total Messages Converted : " + variables.emailCount.ToString() + "/" + variables.totItemCountlist[variables.fileCount].ToString());
 				variables.fileCount += 1;
 			}
 			Log.WriteLog("\n");
@@ -1838,7 +1838,7 @@ namespace IxnoVel
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 				variables.totExportedCountlist.Insert(variables.fileCount, 0);
 				variables.mboxfilesList.Insert(variables.fileCount, h.FullPath);
-				variables.totItenCountlist.Insert(variables.fileCount, 0);
+				variables.totItemCountlist.Insert(variables.fileCount, 0);
 
 				variables.fileCountdisp += 1;
 				Aspose.Email.Storage.Mbox.MboxrdStorageReader reader;
@@ -2068,7 +2068,7 @@ namespace IxnoVel
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 
 				th.Join();
-				Log.WriteLog("Total Messages Converted : " + variables.emailCount.ToString() + "/" + variables.totItenCountlist[variables.fileCount].ToString());
+				Log.WriteLog("Total Messages Converted : " + variables.emailCount.ToString() + "/" + variables.totItemCountlist[variables.fileCount].ToString());
 				variables.fileCount += 1;
 			}
 			Log.WriteLog("\n");
@@ -2114,7 +2114,7 @@ namespace IxnoVel
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 				variables.totExportedCountlist.Insert(variables.fileCount, 0);
 				variables.mboxfilesList.Insert(variables.fileCount, h.FullPath);
-				variables.totItenCountlist.Insert(variables.fileCount, 0);
+				variables.totItemCountlist.Insert(variables.fileCount, 0);
 
 				variables.fileCountdisp += 1;
 				Aspose.Email.Storage.Mbox.MboxrdStorageReader reader;
@@ -2344,7 +2344,7 @@ namespace IxnoVel
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 
 				th.Join();
-				Log.WriteLog("Total Messages Converted : " + variables.emailCount.ToString() + "/" + variables.totItenCountlist[variables.fileCount].ToString());
+				Log.WriteLog("Total Messages Converted : " + variables.emailCount.ToString() + "/" + variables.totItemCountlist[variables.fileCount].ToString());
 				variables.fileCount += 1;
 			}
 			Log.WriteLog("\n");
@@ -2395,7 +2395,7 @@ namespace IxnoVel
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 				variables.totExportedCountlist.Insert(variables.fileCount, 0);
 				variables.mboxfilesList.Insert(variables.fileCount, h.FullPath);
-				variables.totItenCountlist.Insert(variables.fileCount, 0);
+				variables.totItemCountlist.Insert(variables.fileCount, 0);
 
 				variables.fileCountdisp += 1;
 				Aspose.Email.Storage.Mbox.MboxrdStorageReader reader;
@@ -2559,7 +2559,7 @@ namespace IxnoVel
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 
 				th.Join();
-				Log.WriteLog("Total Messages Converted : " + variables.emailCount.ToString() + "/" + variables.totItenCountlist[variables.fileCount].ToString());
+				Log.WriteLog("Total Messages Converted : " + variables.emailCount.ToString() + "/" + variables.totItemCountlist[variables.fileCount].ToString());
 				variables.fileCount += 1;
 			}
 			variables.exportStatus = "";
@@ -2613,7 +2613,7 @@ namespace IxnoVel
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 				variables.totExportedCountlist.Insert(variables.fileCount, 0);
 				variables.mboxfilesList.Insert(variables.fileCount, h.FullPath);
-				variables.totItenCountlist.Insert(variables.fileCount, 0);
+				variables.totItemCountlist.Insert(variables.fileCount, 0);
 
 				variables.fileCountdisp += 1;
 				Aspose.Email.Storage.Mbox.MboxrdStorageReader reader;
@@ -2772,7 +2772,7 @@ namespace IxnoVel
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 
 				th.Join();
-				Log.WriteLog("Total Messages Converted : " + variables.emailCount.ToString() + "/" + variables.totItenCountlist[variables.fileCount].ToString());
+				Log.WriteLog("Total Messages Converted : " + variables.emailCount.ToString() + "/" + variables.totItemCountlist[variables.fileCount].ToString());
 				variables.fileCount += 1;
 			}
 			variables.exportStatus = "";
@@ -2858,7 +2858,7 @@ namespace IxnoVel
 						variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 						variables.totExportedCountlist.Insert(variables.fileCount, 0);
 						variables.mboxfilesList.Insert(variables.fileCount, h.FullPath);
-						variables.totItenCountlist.Insert(variables.fileCount, 0);
+						variables.totItemCountlist.Insert(variables.fileCount, 0);
 
 						variables.fileCountdisp += 1;
 						Aspose.Email.Storage.Mbox.MboxrdStorageReader reader;
@@ -2933,7 +2933,7 @@ namespace IxnoVel
 				variables.exportStatus = "Completed"; ;
 				variables.totExportedCountlist.Insert(variables.fileCount, variables.emailCount);
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
-				Log.WriteLog("Total Messages Converted : " + variables.emailCount.ToString() + "/" + variables.totItenCountlist[variables.fileCount].ToString());
+				Log.WriteLog("Total Messages Converted : " + variables.emailCount.ToString() + "/" + variables.totItemCountlist[variables.fileCount].ToString());
 				variables.fileCount += 1;
 
 
@@ -2987,7 +2987,7 @@ namespace IxnoVel
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 				variables.totExportedCountlist.Insert(variables.fileCount, 0);
 				variables.mboxfilesList.Insert(variables.fileCount, h.FullPath);
-				variables.totItenCountlist.Insert(variables.fileCount, 0);
+				variables.totItemCountlist.Insert(variables.fileCount, 0);
 
 				variables.fileCountdisp += 1;
 				Aspose.Email.Storage.Mbox.MboxrdStorageReader reader;
@@ -3047,9 +3047,9 @@ namespace IxnoVel
 
 						if (!(File.Exists(destpath)))
 						{
-							string string2 = "\"Date\",\"Subject\",\"Body\",\"From:\",\"To:\",\"CC:\",\"Attachments:\",\"Attachments Path:\"";
+							string csvHeader = "\"Date\",\"Subject\",\"Body\",\"From:\",\"To:\",\"CC:\",\"Attachments:\",\"Attachments Path:\"";
 
-							File.WriteAllText(destpath, string2, Encoding.UTF8);
+							File.WriteAllText(destpath, csvHeader, Encoding.UTF8);
 						}
 					}
 					catch
@@ -3099,7 +3099,7 @@ namespace IxnoVel
 				variables.totExportedCountlist.Insert(variables.fileCount, variables.emailCount);
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 				th.Join();
-				Log.WriteLog("Total Messages Converted : " + variables.emailCount.ToString() + "/" + variables.totItenCountlist[variables.fileCount].ToString());
+				Log.WriteLog("Total Messages Converted : " + variables.emailCount.ToString() + "/" + variables.totItemCountlist[variables.fileCount].ToString());
 				variables.fileCount += 1;
 			}
 			variables.exportStatus = "";
@@ -3125,7 +3125,7 @@ namespace IxnoVel
 				variables.mboxfile = h.FullPath;
 				try
 				{
-					variables.mailboxInfo = variables.backupeWSClient.GetMailboxInfo();
+					variables.mailboxInfo = variables.ewsClient.GetMailboxInfo();
 				}
 				catch
 				{
@@ -3135,11 +3135,11 @@ namespace IxnoVel
 				if (rootUri != null)
 				{
 					ExchangeFolderInfo temproot = null;
-					variables.backupeWSClient.FolderExists(rootUri, variables.rootname, out temproot);
+					variables.ewsClient.FolderExists(rootUri, variables.rootname, out temproot);
 					if (temproot == null)
 					{
-						root = variables.backupeWSClient.CreateFolder(rootUri, variables.rootname);
-						variables.backupeWSClient.ListSubFolders(rootUri);
+						root = variables.ewsClient.CreateFolder(rootUri, variables.rootname);
+						variables.ewsClient.ListSubFolders(rootUri);
 						exInfoUri = root.Uri;
 					}
 					else
@@ -3156,7 +3156,7 @@ namespace IxnoVel
 					ExchangeFolderInfo exInfoc = null;
 					try
 					{
-						variables.backupeWSClient.FolderExists(parentUri, folder, out exInfoc);
+						variables.ewsClient.FolderExists(parentUri, folder, out exInfoc);
 					}
 					catch
 					{
@@ -3166,7 +3166,7 @@ namespace IxnoVel
 					{
 						if (exInfoc == null)
 						{
-							parent = variables.backupeWSClient.CreateFolder(parentUri, folder);
+							parent = variables.ewsClient.CreateFolder(parentUri, folder);
 
 							parentUri = (parent.Uri);
 
@@ -3195,7 +3195,7 @@ namespace IxnoVel
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 				variables.totExportedCountlist.Insert(variables.fileCount, 0);
 				variables.mboxfilesList.Insert(variables.fileCount, h.FullPath);
-				variables.totItenCountlist.Insert(variables.fileCount, 0);
+				variables.totItemCountlist.Insert(variables.fileCount, 0);
 
 				variables.fileCountdisp += 1;
 				Aspose.Email.Storage.Mbox.MboxrdStorageReader reader;
@@ -3227,7 +3227,7 @@ namespace IxnoVel
 					}
 					try
 					{
-						variables.backupeWSClient.AppendMessage(parentUri, message);
+						variables.ewsClient.AppendMessage(parentUri, message);
 						variables.emailCount += 1;
 					}
 
@@ -3262,7 +3262,7 @@ namespace IxnoVel
 				variables.totExportedCountlist.Insert(variables.fileCount, variables.emailCount);
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 				th.Join();
-				Log.WriteLog("Total Messages Converted : " + variables.emailCount.ToString() + "/" + variables.totItenCountlist[variables.fileCount].ToString());
+				Log.WriteLog("Total Messages Converted : " + variables.emailCount.ToString() + "/" + variables.totItemCountlist[variables.fileCount].ToString());
 				variables.fileCount += 1;
 			}
 			variables.exportStatus = "";
@@ -3340,7 +3340,7 @@ namespace IxnoVel
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 				variables.totExportedCountlist.Insert(variables.fileCount, 0);
 				variables.mboxfilesList.Insert(variables.fileCount, h.FullPath);
-				variables.totItenCountlist.Insert(variables.fileCount, 0);
+				variables.totItemCountlist.Insert(variables.fileCount, 0);
 
 				variables.fileCountdisp += 1;
 				Aspose.Email.Storage.Mbox.MboxrdStorageReader reader;
@@ -3405,7 +3405,7 @@ namespace IxnoVel
 				variables.totExportedCountlist.Insert(variables.fileCount, variables.emailCount);
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 				th.Join();
-				Log.WriteLog("Total Messages Converted : " + variables.emailCount.ToString() + "/" + variables.totItenCountlist[variables.fileCount].ToString());
+				Log.WriteLog("Total Messages Converted : " + variables.emailCount.ToString() + "/" + variables.totItemCountlist[variables.fileCount].ToString());
 				variables.fileCount += 1;
 				if (variables.stopExport == true)
 				{
@@ -3423,9 +3423,9 @@ namespace IxnoVel
 		{
 			int tempcount = variables.fileCount;
 			int i = 0;
-			variables.totItenCountlist.Insert(variables.fileCount, i);
+			variables.totItemCountlist.Insert(variables.fileCount, i);
 			i = new Aspose.Email.Storage.Mbox.MboxrdStorageReader(new FileStream(variables.mboxfilesList[tempcount], FileMode.Open, FileAccess.Read), false).GetTotalItemsCount();
-			variables.totItenCountlist.Insert(variables.fileCount, i);
+			variables.totItemCountlist.Insert(variables.fileCount, i);
 		}
 
 		//insert a watermark into pdf
@@ -3439,30 +3439,30 @@ namespace IxnoVel
 
 			PdfDocument pdfDoc = new PdfDocument(pdfReader, pdfWriter);
 
-			PdfCanvas firstPageCanvan = new PdfCanvas(pdfDoc.GetFirstPage().NewContentStreamBefore(),
+			PdfCanvas firstPageCanvas = new PdfCanvas(pdfDoc.GetFirstPage().NewContentStreamBefore(),
 				new PdfResources(), pdfDoc);
 
 			PdfFont font = PdfFontFactory.CreateFont(FontProgramFactory.CreateFont(StandardFonts.HELVETICA));
 			int len = pdfDoc.GetNumberOfPages();
 			for (int i = 1; i <= len; i++)
 			{
-				PdfCanvas musicCanvas = new PdfCanvas(pdfDoc.GetPage(i));
-				musicCanvas.SetFillColor(iText.Kernel.Colors.ColorConstants.RED);
+				PdfCanvas pageCanvas = new PdfCanvas(pdfDoc.GetPage(i));
+				pageCanvas.SetFillColor(iText.Kernel.Colors.ColorConstants.RED);
 
 				Paragraph p = new Paragraph("MineNix Demo Version")
 					.SetFont(font)
 					.SetFontSize(35);
 
-				musicCanvas.SaveState();
+				pageCanvas.SaveState();
 
 				PdfExtGState gs1 = new PdfExtGState();
 				gs1.SetFillOpacity(0.5f);
-				musicCanvas.SetExtGState(gs1);
+				pageCanvas.SetExtGState(gs1);
 
-				Canvas canvas1 = new Canvas(musicCanvas, pdfDoc, pdfDoc.GetDefaultPageSize());
+				Canvas canvas1 = new Canvas(pageCanvas, pdfDoc, pdfDoc.GetDefaultPageSize());
 				canvas1.ShowTextAligned(p, 297, 450, 1, TextAlignment.CENTER, VerticalAlignment.TOP, 0);
 
-				musicCanvas.RestoreState();
+				pageCanvas.RestoreState();
 			}
 			pdfDoc.Close();
 			File.Delete(strFile);
@@ -3476,26 +3476,26 @@ namespace IxnoVel
 			string retString = string.Empty;
 			try
 			{
-				char Achar = '\"';
-				char Bchar = ',';
+				char quote = '\"';
+				char comma = ',';
 				try
 				{
 					DateTime strDelTime = mapiMessageObj.DeliveryTime;
 
 
-					retString += Achar.ToString() + strDelTime.ToString() + Achar.ToString() + Bchar.ToString();
+					retString += quote.ToString() + strDelTime.ToString() + quote.ToString() + comma.ToString();
 				}
 				catch
 				{
-					retString += Achar.ToString() + Achar.ToString() + Bchar.ToString();
+					retString += quote.ToString() + quote.ToString() + comma.ToString();
 				}
 				try
 				{
-					retString += Achar.ToString() + mapiMessageObj.Subject.Replace("\"", "") + Achar.ToString() + Bchar.ToString();
+					retString += quote.ToString() + mapiMessageObj.Subject.Replace("\"", "") + quote.ToString() + comma.ToString();
 				}
 				catch
 				{
-					retString += Achar.ToString() + Achar.ToString() + Bchar.ToString();
+					retString += quote.ToString() + quote.ToString() + comma.ToString();
 				}
 				try
 				{
@@ -3505,44 +3505,44 @@ namespace IxnoVel
 					{
 						temp = temp.Remove(32500);
 					}
-					retString += Achar.ToString() + temp + Achar.ToString() + Bchar.ToString();
+					retString += quote.ToString() + temp + quote.ToString() + comma.ToString();
 				}
 				catch
 				{
-					retString += Achar.ToString() + Achar.ToString() + Bchar.ToString();
+					retString += quote.ToString() + quote.ToString() + comma.ToString();
 				}
 				try
 				{
 					string temp = mapiMessageObj.SenderEmailAddress;
 					temp = temp.Replace("\"", "");
 					temp = temp.Replace(",", ";");
-					retString += Achar.ToString() + temp + Achar.ToString() + Bchar.ToString();
+					retString += quote.ToString() + temp + quote.ToString() + comma.ToString();
 				}
 				catch
 				{
-					retString += Achar.ToString() + Achar.ToString() + Bchar.ToString();
+					retString += quote.ToString() + quote.ToString() + comma.ToString();
 				}
 				try
 				{
 					string temp = mapiMessageObj.DisplayTo;
 					temp = temp.Replace("\"", "");
 					temp = temp.Replace(",", ";");
-					retString += Achar.ToString() + temp + Achar.ToString() + Bchar.ToString();
+					retString += quote.ToString() + temp + quote.ToString() + comma.ToString();
 				}
 				catch
 				{
-					retString += Achar.ToString() + Achar.ToString() + Bchar.ToString();
+					retString += quote.ToString() + quote.ToString() + comma.ToString();
 				}
 				try
 				{
 					string temp = mapiMessageObj.DisplayCc;
 					temp = temp.Replace("\"", "");
 					temp = temp.Replace(",", ";");
-					retString += Achar.ToString() + temp + Achar.ToString() + Bchar.ToString();
+					retString += quote.ToString() + temp + quote.ToString() + comma.ToString();
 				}
 				catch
 				{
-					retString += Achar.ToString() + Achar.ToString() + Bchar.ToString();
+					retString += quote.ToString() + quote.ToString() + comma.ToString();
 				}
 				string attachmentList = string.Empty;
 				try
@@ -3592,17 +3592,17 @@ namespace IxnoVel
 						}
 
 					}
-					retString += Achar.ToString() + attachmentList + Achar.ToString() + Bchar;
+					retString += quote.ToString() + attachmentList + quote.ToString() + comma;
 				}
 				catch (Exception d)
 				{
-					retString += Achar.ToString() + Achar.ToString() + Bchar;
+					retString += quote.ToString() + quote.ToString() + comma;
 				}
 				try
 				{
 					if (attachmentList.Length > 0)
 					{
-						retString += Achar.ToString() + strFolderPath + Achar.ToString() + Bchar.ToString();
+						retString += quote.ToString() + strFolderPath + quote.ToString() + comma.ToString();
 						return retString;
 					}
 					else

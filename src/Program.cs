@@ -69,7 +69,7 @@ namespace IxnoVel
 			variables.exportStatlist = new List<string>();
 			variables.mboxfilesList = new List<string>();
 			variables.totExportedCountlist = new List<int>();
-			variables.totItenCountlist = new List<int>();
+			variables.totItemCountlist = new List<int>();
 			variables.selectedFiles = sources.SelectMany(Pick).ToList();
 			if (!upload)
 			{
@@ -84,7 +84,7 @@ namespace IxnoVel
 				}
 				else if (format == "Office365")
 				{
-					variables.backupeWSClient = EWSClient.GetEWSClient(options["--server"], options["--user"], options["--password"]);
+					variables.ewsClient = EWSClient.GetEWSClient(options["--server"], options["--user"], options["--password"]);
 				}
 			}
 			catch (Exception e)

@@ -37,10 +37,10 @@ namespace IxnoVel
 		public static List<string> exportStatlist = new List<string>();
 		public static List<string> mboxfilesList = new List<string>();
 		public static List<int> totExportedCountlist = new List<int>();
-		public static List<int> totItenCountlist = new List<int>();
+		public static List<int> totItemCountlist = new List<int>();
 
 		public static ExchangeMailboxInfo mailboxInfo;
-		public static IEWSClient backupeWSClient;
+		public static IEWSClient ewsClient;
 		public static ImapClient imapClient;
 	}
 }
