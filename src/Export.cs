@@ -153,7 +153,7 @@ namespace IxnoVel
 				{
 					break;
 				}
-				variables.exportStatus = "Completed"; ;
+				variables.exportStatus = "Completed";
 				variables.totExportedCountlist.Insert(variables.fileCount, variables.emailCount);
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 
@@ -421,7 +421,7 @@ namespace IxnoVel
 					break;
 				}
 				
-				variables.exportStatus = "Completed"; ;
+				variables.exportStatus = "Completed";
 				variables.totExportedCountlist.Insert(variables.fileCount, variables.emailCount);
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 				th.Join();
@@ -520,8 +520,7 @@ namespace IxnoVel
 						byte[] fileheaderbuf = { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF };
 						fs.Write(fileheaderbuf, 0, 8);
 
-						string filestrPath = nameOnly;
-						short CharLength = (short)Encoding.UTF8.GetByteCount(filestrPath);
+						short CharLength = (short)Encoding.UTF8.GetByteCount(nameOnly);
 
 						byte low = (byte)(CharLength);
 						fs.WriteByte(low);
@@ -531,7 +530,7 @@ namespace IxnoVel
 						byte[] Extra = { 0x14, 0x00 };
 						fs.Write(Extra, 0, 2);//LocalExtra
 
-						byte[] nameBytes = System.Text.Encoding.UTF8.GetBytes(filestrPath);
+						byte[] nameBytes = System.Text.Encoding.UTF8.GetBytes(nameOnly);
 						fs.Write(nameBytes, 0, nameBytes.Length);//file name
 
 						byte[] LocalExtraBytes = { 0x01, 0x00, 0x10, 0x00 };
@@ -632,8 +631,7 @@ namespace IxnoVel
 						byte[] fileheaderbuf = { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF };
 						fs.Write(fileheaderbuf, 0, 8);
 
-						string filestrPath = nameOnly;
-						short CharLength = (short)Encoding.UTF8.GetByteCount(filestrPath);
+						short CharLength = (short)Encoding.UTF8.GetByteCount(nameOnly);
 
 
 						byte low = (byte)(CharLength);
@@ -650,7 +648,7 @@ namespace IxnoVel
 						byte[] COFExtraBytes = { 0xED, 0x41, 0xFF, 0xFF, 0xFF, 0xFF };
 						fs.Write(COFExtraBytes, 0, 6);
 
-						byte[] nameBytes = System.Text.Encoding.UTF8.GetBytes(filestrPath);
+						byte[] nameBytes = System.Text.Encoding.UTF8.GetBytes(nameOnly);
 						fs.Write(nameBytes, 0, nameBytes.Length);//filename
 
 						byte[] LocalExtraBytes = { 0x01, 0x00, 0x18, 0x00 };
@@ -1340,30 +1338,28 @@ namespace IxnoVel
 					{
 						if (i == 0)
 						{
-							FolderInfo tttt = new FolderInfo();
-							tttt = outputPersonalStorage.RootFolder.GetSubFolder(Path.GetFileName(folder));
-							if (tttt == null)
+							FolderInfo subFolder = outputPersonalStorage.RootFolder.GetSubFolder(Path.GetFileName(folder));
+							if (subFolder == null)
 							{
 								rootfolder = outputPersonalStorage.RootFolder.AddSubFolder(Path.GetFileName(folder));
 							}
 							else
 							{
-								rootfolder = tttt;
+								rootfolder = subFolder;
 							}
 							parentfolder = rootfolder;
 							i++;
 						}
 						else
 						{
-							FolderInfo Uroot = new FolderInfo();
-							Uroot = parentfolder.GetSubFolder(folder);
-							if (Uroot == null)
+							FolderInfo subFolder = parentfolder.GetSubFolder(folder);
+							if (subFolder == null)
 							{
 								parentfolder = parentfolder.AddSubFolder(folder);
 							}
 							else
 							{
-								parentfolder = Uroot;
+								parentfolder = subFolder;
 							}
 							i++;
 						}
@@ -1787,7 +1783,7 @@ namespace IxnoVel
 					variables.exportStatus = "Aborted";
 					break;
 				}
-				variables.exportStatus = "Completed"; ;
+				variables.exportStatus = "Completed";
 				variables.totExportedCountlist.Insert(variables.fileCount, variables.emailCount);
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 
@@ -2063,7 +2059,7 @@ namespace IxnoVel
 					variables.exportStatus = "Aborted";
 					break;
 				}
-				variables.exportStatus = "Completed"; ;
+				variables.exportStatus = "Completed";
 				variables.totExportedCountlist.Insert(variables.fileCount, variables.emailCount);
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 
@@ -2339,7 +2335,7 @@ namespace IxnoVel
 					variables.exportStatus = "Aborted";
 					break;
 				}
-				variables.exportStatus = "Completed"; ;
+				variables.exportStatus = "Completed";
 				variables.totExportedCountlist.Insert(variables.fileCount, variables.emailCount);
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 
@@ -2554,7 +2550,7 @@ namespace IxnoVel
 					break;
 				}
 
-				variables.exportStatus = "Completed"; ;
+				variables.exportStatus = "Completed";
 				variables.totExportedCountlist.Insert(variables.fileCount, variables.emailCount);
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 
@@ -2767,7 +2763,7 @@ namespace IxnoVel
 				{
 					break;
 				}
-				variables.exportStatus = "Completed"; ;
+				variables.exportStatus = "Completed";
 				variables.totExportedCountlist.Insert(variables.fileCount, variables.emailCount);
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 
@@ -2802,7 +2798,6 @@ namespace IxnoVel
 					variables.mboxfile = h.FullPath;
 					string[] track = h.Tag.Split(Path.DirectorySeparatorChar);
 
-					string len = track.Length.ToString();
 					string mboxname = Path.GetFileNameWithoutExtension(h.FullPath);
 
 					foreach (var folder in track)
@@ -2834,7 +2829,6 @@ namespace IxnoVel
 					variables.mboxfile = h.FullPath;
 					string[] track = h.Tag.Split(Path.DirectorySeparatorChar);
 
-					string len = track.Length.ToString();
 					string mboxname = Path.GetFileNameWithoutExtension(h.FullPath);
 
 					foreach (var folder in track)
@@ -2930,7 +2924,7 @@ namespace IxnoVel
 				{
 					break;
 				}
-				variables.exportStatus = "Completed"; ;
+				variables.exportStatus = "Completed";
 				variables.totExportedCountlist.Insert(variables.fileCount, variables.emailCount);
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 				Log.WriteLog("Total Messages Converted : " + variables.emailCount.ToString() + "/" + variables.totItemCountlist[variables.fileCount].ToString());
@@ -2964,7 +2958,6 @@ namespace IxnoVel
 				variables.mboxfile = h.FullPath;
 				string[] track = h.Tag.Split(Path.DirectorySeparatorChar);
 
-				string len = track.Length.ToString();
 				string mboxname = Path.GetFileNameWithoutExtension(h.FullPath);
 
 				foreach (var folder in track)
@@ -3095,7 +3088,7 @@ namespace IxnoVel
 				{
 					break;
 				}
-				variables.exportStatus = "Completed"; ;
+				variables.exportStatus = "Completed";
 				variables.totExportedCountlist.Insert(variables.fileCount, variables.emailCount);
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 				th.Join();
@@ -3168,7 +3161,7 @@ namespace IxnoVel
 						{
 							parent = variables.ewsClient.CreateFolder(parentUri, folder);
 
-							parentUri = (parent.Uri);
+							parentUri = parent.Uri;
 
 						}
 						else
@@ -3258,7 +3251,7 @@ namespace IxnoVel
 				{
 					break;
 				}
-				variables.exportStatus = "Completed"; ;
+				variables.exportStatus = "Completed";
 				variables.totExportedCountlist.Insert(variables.fileCount, variables.emailCount);
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 				th.Join();
@@ -3310,8 +3303,7 @@ namespace IxnoVel
 					string temfolder;
 					if (folder.Contains("  "))
 					{
-						string temp1 = folder.Replace("  ", " ");
-						temfolder = imapParent + "/" + temp1;
+						temfolder = imapParent + "/" + folder.Replace("  ", " ");
 					}
 					else
 					{
@@ -3401,7 +3393,7 @@ namespace IxnoVel
 				{
 					break;
 				}
-				variables.exportStatus = "Completed"; ;
+				variables.exportStatus = "Completed";
 				variables.totExportedCountlist.Insert(variables.fileCount, variables.emailCount);
 				variables.exportStatlist.Insert(variables.fileCount, variables.exportStatus);
 				th.Join();
