@@ -451,16 +451,14 @@ namespace IxnoVel
 		{
 			List<long> olmOffsetList = new List<long>();
 
-			string strBasePath = string.Empty;
 			try
 			{
-				string[] frstArray = Directory.GetFileSystemEntries(strFolderPath, "*", SearchOption.AllDirectories);
+				string[] entries = Directory.GetFileSystemEntries(strFolderPath, "*", SearchOption.AllDirectories);
 
 				FileStream fs = File.Create(strOLMPath);
 
 				byte[] OLMHeader = { 0x50, 0x4B, 0x03, 0x04, 0x2D, 0x00, 0x00, 0x08, 0x00, 0x00 };
-				int num = 0;
-				foreach (string str in frstArray)
+				foreach (string str in entries)
 				{
 					try
 					{
@@ -472,7 +470,6 @@ namespace IxnoVel
 						{
 							nameOnly += "/";
 						}
-						num++;
 
 						long offsetValue = fs.Position;
 						olmOffsetList.Add(offsetValue);
@@ -488,7 +485,6 @@ namespace IxnoVel
 						{
 
 						}
-						string zipData = string.Empty;
 						int Datalen = 0;
 
 						try
@@ -505,7 +501,6 @@ namespace IxnoVel
 
 								fs.Write(bytes, 0, 4);
 								Datalen = CRCBytes.Length;
-								zipData = Encoding.UTF8.GetString(CRCBytes);
 							}
 							else
 							{
@@ -570,8 +565,7 @@ namespace IxnoVel
 
 
 				int count2 = 0;
-				num = 0;
-				foreach (string str in frstArray)
+				foreach (string str in entries)
 				{
 					try
 					{
@@ -584,7 +578,6 @@ namespace IxnoVel
 						{
 							nameOnly += "/";
 						}
-						num++;
 
 						fs.Write(COFHeader, 0, 12);
 
@@ -598,7 +591,6 @@ namespace IxnoVel
 							string errstr = string.Format("{0} exception caught", e);
 							Log.WriteErrorLog(" " + errstr + " COF04");
 						}
-						string zipData = string.Empty;
 
 						int Datalen = 0;
 
@@ -616,7 +608,6 @@ namespace IxnoVel
 
 								fs.Write(bytes, 0, 4);
 								Datalen = CRCBytes.Length;
-								zipData = Encoding.UTF8.GetString(CRCBytes);
 							}
 							else
 							{
@@ -1700,7 +1691,6 @@ namespace IxnoVel
 						PdfWriter pdfWriter = new PdfWriter(savedPath,
 														new WriterProperties().SetPdfVersion(PdfVersion.PDF_2_0));
 						PdfDocument pdfDoc = new PdfDocument(pdfReader, pdfWriter);
-						Document ddoc = new Document(pdfDoc);
 						try
 						{
 							if (variables.embedAttach && attachmentList.Length > 0)
@@ -2165,23 +2155,23 @@ namespace IxnoVel
 
 						int len;
 						len = savingname.Length;
-						string txtPath = "";
+						string docPath = "";
 						try
 						{
 
-							txtPath = savingname.Substring(0, len - 4);
-							txtPath += "doc";
+							docPath = savingname.Substring(0, len - 4);
+							docPath += "doc";
 
-							if (txtPath.Length > 250)
+							if (docPath.Length > 250)
 							{
-								txtPath = savingname.Remove(250, savingname.Length - 250);
-								txtPath += "doc";
+								docPath = savingname.Remove(250, savingname.Length - 250);
+								docPath += "doc";
 							}
-							int countTxT = 0;
-							while (File.Exists(txtPath))
+							int countDoc = 0;
+							while (File.Exists(docPath))
 							{
-								txtPath = savingname + "_" + countTxT.ToString() + ".doc";
-								countTxT++;
+								docPath = savingname + "_" + countDoc.ToString() + ".doc";
+								countDoc++;
 							}
 						}
 						catch
@@ -2293,7 +2283,7 @@ namespace IxnoVel
 						Aspose.Words.LoadOptions loadOptionsdoc = new Aspose.Words.LoadOptions();
 						loadOptionsdoc.Encoding = Encoding.UTF8;
 						Aspose.Words.Document doc = new Aspose.Words.Document(myMemStreamdoc, loadOptionsdoc);
-						doc.Save(txtPath, Aspose.Words.SaveFormat.Doc);
+						doc.Save(docPath, Aspose.Words.SaveFormat.Doc);
 						if (variables.stopExport == true)
 						{
 							variables.exportStatus = "Aborted";
@@ -3472,10 +3462,10 @@ namespace IxnoVel
 				char comma = ',';
 				try
 				{
-					DateTime strDelTime = mapiMessageObj.DeliveryTime;
+					DateTime deliveryTime = mapiMessageObj.DeliveryTime;
 
 
-					retString += quote.ToString() + strDelTime.ToString() + quote.ToString() + comma.ToString();
+					retString += quote.ToString() + deliveryTime.ToString() + quote.ToString() + comma.ToString();
 				}
 				catch
 				{

@@ -303,13 +303,6 @@ namespace iText.Layout.Element
 
 namespace iText.Layout
 {
-	public class Document
-	{
-		public Document(PdfDocument pdfDoc)
-		{
-		}
-	}
-
 	public class Canvas
 	{
 		private readonly PdfCanvas canvas;
